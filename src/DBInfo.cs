@@ -228,7 +228,7 @@ where OBJECT_NAME(id) = @objectname";
 
                 // script out permissions
 
-                sb.AppendFormat(DBScript.ScriptDBPermissions(GetObjectPermissions(connection, sprocname)));
+                sb.Append(DBScript.ScriptDBPermissions(GetObjectPermissions(connection, sprocname)));
             }
             catch
             {

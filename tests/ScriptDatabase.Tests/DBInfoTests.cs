@@ -57,7 +57,8 @@ namespace ScriptDatabase.Tests
                     + "CREATE PROCEDURE GetOrder @Id int\r\nAS\r\nSELECT Id, CustomerId, Total FROM Orders WHERE Id = @Id\r\n"
                     + NL + "GO" + NL + NL
                     + "GRANT EXECUTE ON [dbo].[GetOrder] TO [public]" + NL + "GO" + NL
-                    + "DENY EXECUTE ON [dbo].[GetOrder] TO [guest]" + NL + "GO" + NL,
+                    + "DENY EXECUTE ON [dbo].[GetOrder] TO [guest]" + NL + "GO" + NL
+                    + "GRANT EXECUTE ON [dbo].[GetOrder] TO [Sales{EU}]" + NL + "GO" + NL,
                     DBInfo.GetSproc(connection, "GetOrder"));
             }
         }
